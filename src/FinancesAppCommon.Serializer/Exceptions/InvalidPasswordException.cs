@@ -1,0 +1,9 @@
+using System;
+
+namespace FinancesAppCommon.Serializer.Exceptions
+{
+    public class InvalidPasswordException : Exception
+    {
+        public InvalidPasswordException() {}
+    }
+}

@@ -1,0 +1,678 @@
+using System;
+using System.Reflection;
+using System.Xml;
+using System.Collections;
+using System.Collections.Generic;
+using System.Xml.Schema;
+using System.IO;
+using System.Globalization;
+using FinancesAppCommon.Logging;
+using FinancesAppCommon.Serializer.Exceptions;
+
+namespace FinancesAppCommon.Serializer
+{
+    internal class XmlToObject
+    {
+        #region Private fields.
+
+        private XmlDocument _document = new XmlDocument();
+        private IImportMapper _importMapper;
+
+        private IDictionary<object, Guid> _objectMap = new Dictionary<object, Guid>();
+        private IDictionary<string, object> _guidMap = new Dictionary<string, object>();
+
+        private IList objectList = new ArrayList();
+        private XmlNamespaceManager nspmgr;
+        private string rootObjectGuid;
+
+        private string _password="";
+        private bool _usePassword = false;
+        private SmartSerializer _serializer;
+        #endregion
+
+        public XmlToObject(SmartSerializer serializer, IImportMapper importMapper)
+        {
+            _serializer = serializer;
+            _importMapper = importMapper;
+            nspmgr = new XmlNamespaceManager(_document.NameTable);
+            nspmgr.AddNamespace("ns", "http://galvifen.eu/serialized_object.xsd");
+        }
+
+        #region New methods - rewriting
+
+        public object GetObject(XmlDocument doc)
+        {
+            return GetObject(doc, "", false);
+           
+        }
+
+        public object GetObject(XmlDocument doc, string password)
+        {
+            return GetObject(doc, password, true);
+
+        }
+        private object GetObject(XmlDocument doc, string password, bool usePassword)
+        {
+            _password = password;
+            _usePassword = usePassword;
+            try
+            {
+                _document = ValidateXml(doc);
+            }
+            catch (Exception ex)
+            {
+                Logger.Error(string.Format("Xml validation error with message \"{0}\"", ex.Message));
+                throw;
+            }
+           
+            XmlNode rootNode = _document.DocumentElement;
+            CreateObjectGraph(rootNode, null);
+            return _guidMap[rootObjectGuid];
+        }
+
+
+
+        private XmlDocument ValidateXml(XmlDocument doc)
+        {
+            
+
+            using (FileStream fs = new FileStream(Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), "SerializedObject.xsd"), FileMode.Open, FileAccess.Read))
+            {
+                XmlSchema xsd = System.Xml.Schema.XmlSchema.Read(fs, new ValidationEventHandler(xrs_ValidationEventHandler));
+                doc.Schemas.Add(xsd);
+                doc.Validate(new ValidationEventHandler(xrs_ValidationEventHandler));
+
+                 
+                doc.Schemas.Remove(xsd);
+                return doc;
+                
+            }
+
+        }
+
+        private void xrs_ValidationEventHandler(object sender, ValidationEventArgs e)
+        {
+            if (e.Severity == XmlSeverityType.Error)
+            {
+                throw new Exception(e.Message);
+            }
+        }
+
+
+        private object CreateObjectGraph(XmlNode node, object ob)
+        {
+            object retVal=null;
+            if (node.Name.Equals("object_graph"))
+            {
+                string paswrd="";
+
+                rootObjectGuid = node.Attributes["root_object_guid"].Value;
+
+                paswrd = (node.Attributes["password"] != null) ? node.Attributes["password"].Value : "";
+
+                if (node.Attributes["use_password"] != null)
+                {
+                    
+                    try
+                    {
+                       bool usepasswrd = bool.Parse(node.Attributes["use_password"].Value);
+                    }
+                    catch
+                    {
+                    }
+                }
+
+
+                if (node.Attributes["fileVersion"] != null)
+                {
+                    _importMapper.SetImportFileVersion(node.Attributes["fileVersion"].Value);
+                }
+                else
+                {
+                    _importMapper.SetImportFileVersion(null);
+                }
+            }
+            else if (node.Name.Equals("object"))
+            {
+                retVal = CreateObject(node);
+                if (retVal == null) return null;
+
+            }
+            else if (node.Name.Equals("object_collection"))
+            {
+                retVal = CreateObjectCollection(node);
+                return retVal;
+            }
+            else if (node.Name.Equals("primitive_field"))
+            {
+                CreatePrimitive(node, ob);
+            }
+            else if (node.Name.Equals("complex_field"))
+            {
+                string name = node.Attributes["name"].Value;
+                CreateComplex(node, ob);
+            }
+            else if (node.Name.Equals("collection_field"))
+            {
+                CreateCollection(node, ob);
+            }
+            else if (node.Name.Equals("enum_field"))
+            {
+                CreateEnum(node, ob);
+            }
+
+            
+
+            foreach (XmlNode childNode in node.ChildNodes)
+            {
+                CreateObjectGraph(childNode, retVal);
+            }
+
+            if (retVal != null)
+                _importMapper.ObjectDeserialized(retVal);
+
+            return retVal;
+        }
+
+        public object CreateObjectCollection(XmlNode node)
+        {
+            object ob=null;
+            string objectType = node.Attributes["type"].Value;
+
+            string assemblyName = node.Attributes["assembly_name"].Value;
+            string objectKey = node.Attributes["key"].Value;
+
+            //CHECK IF OBJECT ALREADY CREATED
+            if (!IsObjectInGuidMap(objectKey))
+            {                
+                Assembly assemblyList = Assembly.Load(assemblyName);                    
+                Type tip = assemblyList.GetType(objectType);
+                Type tip1 = assemblyList.GetType (objectType.Replace("[]", ""));
+
+                if (tip != null && tip.IsArray)
+                {
+                    ArrayList list = new ArrayList();
+
+                    
+                    foreach (XmlNode childNode in node.ChildNodes)
+                    {
+                        if (childNode.Name.Equals("collection_primitive_field"))
+                        {
+                            
+                            CreateCollectionPrimitive(childNode, list);
+                            
+                        }
+                        else if (childNode.Name.Equals("collection_complex_field")) //OBJEKTI
+                        {
+                            CreateCollectionComplex(childNode, list);
+                        
+                        }
+                        else if (childNode.Name.Equals("collection_enum_field")) 
+                        {
+                            CreateCollectionEnum(childNode, list);
+
+                        }
+                    }
+                    ob = list.ToArray(tip1);
+                }
+                else
+                {
+                    ob = assemblyList.CreateInstance(objectType);
+                    if (ob == null)
+                    {
+                        throw new Exception("Can not create object of type " + objectType);
+                    }
+
+                    foreach (XmlNode childNode in node.ChildNodes)
+                    {
+                        if (childNode.Name.Equals("collection_primitive_field"))
+                        {
+                            CreateCollectionPrimitive(childNode, ob);
+                        }  
+                        else if (childNode.Name.Equals("collection_complex_field"))
+                        {
+                            CreateCollectionComplex(childNode, ob);
+                        }
+                        else if (childNode.Name.Equals("collection_enum_field"))
+                        {
+                            CreateCollectionEnum(childNode, ob);
+                        }
+                    }
+
+                }
+                    
+
+                    InsertObjectIntoGuidMap(ob, objectKey);
+                    objectList.Add(ob);
+                }
+            
+
+          return ob;
+
+        }
+
+        public object CreateObject(XmlNode node)
+        {
+
+            object ob=null;
+            
+            string objectType = node.Attributes["type"].Value;
+            
+            string assemblyName = node.Attributes["assembly_name"].Value;
+            string objectKey = node.Attributes["key"].Value;
+            
+            //CHECK IF OBJECT ALREADY CREATED
+
+                if (!IsObjectInGuidMap(objectKey))
+                {
+                    Assembly assemblyList = Assembly.Load(assemblyName);
+                    
+                    try
+                    {
+                        ob = assemblyList.CreateInstance(objectType);
+                        InsertObjectIntoGuidMap(ob, objectKey);
+                        objectList.Add(ob);
+                    }
+                    catch (Exception)
+                    {
+                        _serializer.OnErrorOccured(new SmartSerializer.ErrorOccuredEventArgs("Cannot create instance of a type: " + objectType));
+                    }
+                   
+                }
+               
+
+                return ob;
+
+           
+        }
+
+        private void CreatePrimitive(XmlNode node, object ob)
+        {
+            
+            PrimitiveFieldDescription pfd = new PrimitiveFieldDescription();
+            
+            pfd.Name = node.Attributes["name"] != null ? node.Attributes["name"].Value : "";
+            pfd.Type = node.Attributes["type"] != null ? node.Attributes["type"].Value : "";
+            pfd.Value = node.Attributes["value"] != null ? node.Attributes["value"].Value : "";
+            pfd.IsNull = node.Attributes["isnull"] != null ? node.Attributes["isnull"].Value == "true" : false;
+            pfd.ClassName = node.Attributes["class_name"] != null ? node.Attributes["class_name"].Value : "";
+            pfd.ClassAssemblyName = node.Attributes["class_assembly_name"] != null ? node.Attributes["class_assembly_name"].Value : "";
+            
+            SetPrimitiveFieldValue(ob, pfd);
+        }
+
+        private void CreateCollectionPrimitive(XmlNode node, object ob)
+        {
+            PrimitiveFieldDescription pfd = new PrimitiveFieldDescription();
+
+            pfd.Name = node.Attributes["name"] != null ? node.Attributes["name"].Value : "";
+            pfd.Type = node.Attributes["type"] != null ? node.Attributes["type"].Value : "";
+            pfd.Value = node.Attributes["value"] != null ? node.Attributes["value"].Value : "";
+            pfd.IsNull = node.Attributes["isnull"] != null ? node.Attributes["isnull"].Value == "true" : false;
+
+            Type fieldType = System.Type.GetType(pfd.Type);
+
+            if (fieldType != null)
+            {
+                bool nullable;
+                Type t = _serializer.GetFieldType(fieldType, out nullable);
+                object o = GetPrimitiveValue(t, pfd);
+
+                ((IList)ob).Add(o);
+               
+            }
+        }
+
+        private void CreateCollection(XmlNode node, object ob)
+        {
+          
+            string name = node.Attributes["name"].Value;
+            string objectKey = node.Attributes["object_key"]!=null ? node.Attributes["object_key"].Value : "";
+            string type = node.Attributes["type"].Value;
+            string className = node.Attributes["class_name"].Value;
+            string class_assembly_name = node.Attributes["class_assembly_name"].Value;
+
+            object value=null;
+
+            if (node.Attributes["isnull"] != null && node.Attributes["isnull"].Value == "true")
+            {
+                value=null;
+            }
+            else if (IsObjectInGuidMap(objectKey))
+            {
+                value = GetObjectFromGuidMap(objectKey);
+            }
+
+            else
+            {
+
+                XmlNode childNode = _document.SelectSingleNode("ns:object_graph/ns:object_collection[@key='" + objectKey + "']", nspmgr);
+                if (childNode != null)
+                {
+                    value = CreateObjectGraph(childNode, ob);
+                }
+            }
+
+            Assembly assemblyList = Assembly.Load(class_assembly_name);
+            
+            Type tip = assemblyList.GetType(className);
+            SetFieldValue(tip, ob, name, type, value);
+
+        }
+
+        private void CreateComplex(XmlNode node, object ob)
+        {
+
+            string name = node.Attributes["name"].Value;
+            string objectKey = node.Attributes["object_key"] != null ? node.Attributes["object_key"].Value : "";
+            string type = node.Attributes["type"].Value;
+            string className = node.Attributes["class_name"].Value;
+            string class_assembly_name = node.Attributes["class_assembly_name"].Value;
+
+            object value=null;
+
+            if (node.Attributes["isnull"] != null && node.Attributes["isnull"].Value == "true")
+            {
+                value = null;
+            }
+            else if (IsObjectInGuidMap(objectKey))
+            {
+                value = GetObjectFromGuidMap(objectKey);
+            }
+            else
+            {
+                XmlNode childNode = _document.SelectSingleNode("ns:object_graph/ns:object[@key='" + objectKey + "']", nspmgr);
+                if (childNode != null)
+                {
+                    value = CreateObjectGraph(childNode, ob);
+                }
+            }
+
+
+            Assembly assemblyList = Assembly.Load(class_assembly_name);
+            
+            Type tip = assemblyList.GetType(className);
+            SetFieldValue(tip, ob, name, type, value);
+        }
+
+        private void CreateCollectionComplex(XmlNode node, object ob)
+        {
+
+
+            string objectKey = node.Attributes["object_key"] != null ? node.Attributes["object_key"].Value : "";
+            string type = node.Attributes["type"].Value;
+
+
+            object value = null;
+
+            if (node.Attributes["isnull"] != null && node.Attributes["isnull"].Value == "true")
+            {
+                value = null;
+            }
+            else if (IsObjectInGuidMap(objectKey))
+            {
+                value = GetObjectFromGuidMap(objectKey);
+            }
+            else
+            {
+                XmlNode childNode = _document.SelectSingleNode("ns:object_graph/ns:object[@key='" + objectKey + "']", nspmgr);
+                if (childNode != null)
+                {
+                    value = CreateObjectGraph(childNode, ob);
+                }
+            }        
+            ((IList)ob).Add(value);
+        }
+
+        private void CreateEnum(XmlNode node, object ob)
+        {
+            PrimitiveFieldDescription pfd = new PrimitiveFieldDescription();
+
+            pfd.Name = node.Attributes["name"] != null ? node.Attributes["name"].Value : "";
+            pfd.Type = node.Attributes["type"] != null ? node.Attributes["type"].Value : "";
+            pfd.Value = node.Attributes["value"] != null ? node.Attributes["value"].Value : "";
+            pfd.IsNull = node.Attributes["isnull"] != null ? node.Attributes["isnull"].Value.Equals("true", StringComparison.OrdinalIgnoreCase) : false;
+            pfd.ClassName = node.Attributes["class_name"] != null ? node.Attributes["class_name"].Value : "";
+            pfd.ClassAssemblyName = node.Attributes["class_assembly_name"] != null ? node.Attributes["class_assembly_name"].Value : "";
+
+            
+
+            this.SetPrimitiveFieldValue(ob, pfd);
+
+        }
+
+        private void CreateCollectionEnum(XmlNode node, object ob)
+        {
+            PrimitiveFieldDescription pfd = new PrimitiveFieldDescription();
+
+            pfd.Type = node.Attributes["type"] != null ? node.Attributes["type"].Value : "";
+            pfd.Value = node.Attributes["value"] != null ? node.Attributes["value"].Value : "";
+            pfd.Assembly = node.Attributes["assembly_name"] != null ? node.Attributes["assembly_name"].Value : "";
+            pfd.IsNull = node.Attributes["isnull"] != null ? node.Attributes["isnull"].Value.Equals("true", StringComparison.OrdinalIgnoreCase) : false;
+
+            Assembly assemblyList = Assembly.Load(pfd.Assembly);
+
+            Type fieldType = assemblyList.GetType (pfd.Type);
+
+            if (fieldType != null)
+            {
+                bool nullable;
+                Type t = _serializer.GetFieldType(fieldType, out nullable);
+                object o = GetPrimitiveValue(t, pfd);
+
+                ((IList)ob).Add(o);
+
+            }
+
+
+        }
+
+        #region Utillity for the new methods
+
+        private void SetFieldValue(Type className, object ob, string fieldName, string type, object value)
+        {
+            BindingFlags bindingFlags = BindingFlags.NonPublic |
+                                        BindingFlags.Instance;
+
+            FieldInfo fieldInfo = className.GetField(fieldName, bindingFlags);
+
+            if (fieldInfo != null)
+            {
+                Type t;
+                bool isNullable;
+
+                t = _serializer.GetFieldType(fieldInfo.FieldType, out isNullable);
+
+                //if types are same set the value to the field 
+                if (_serializer.AreTypesEqual(t, type))
+                {
+                    fieldInfo.SetValue(ob, value);
+
+                    return;
+                }
+                else
+                {
+                    _serializer.OnErrorOccured(new SmartSerializer.ErrorOccuredEventArgs("Field " + fieldName + " and imported field have different types. (" 
+                                                                        + fieldInfo.FieldType.FullName + " != " + (value != null ? value.GetType().FullName : "null") + ")"));
+                }
+            }
+            
+        }
+
+        private Type GetFieldType(Type typeName, string fieldName)
+        {
+            if (typeName != null)
+            {
+
+                BindingFlags bindingFlags = BindingFlags.NonPublic | BindingFlags.Instance;
+
+                FieldInfo fieldInfo = typeName.GetField(fieldName, bindingFlags);
+                        
+                if (fieldInfo != null)
+                {
+                    return fieldInfo.FieldType;
+                }
+            }
+
+            return null;
+           
+        }
+
+        /// <summary>
+        /// Parses value and creates primitive type.
+        /// </summary>
+        private object GetPrimitiveValue(Type fieldType, PrimitiveFieldDescription pfd)
+        {
+            if (pfd.IsNull) return null;
+            
+            if (fieldType.Equals(typeof(DateTime)))
+            {
+                DateTimeFormatInfo dfi = new DateTimeFormatInfo();
+                dfi.FullDateTimePattern = Constants.DATE_FORMAT;
+
+                return DateTime.ParseExact(pfd.Value, Constants.DATE_FORMAT, CultureInfo.InvariantCulture);
+            }
+            else if (fieldType.IsEnum)
+            {
+                try
+                {
+                    return Enum.Parse(fieldType, pfd.Value);
+                }
+                catch (Exception)
+                {
+                    return Activator.CreateInstance(fieldType);
+                }
+            }
+            else if (fieldType.Equals(typeof(string)))
+            {
+                return pfd.Value;
+            }
+            else if (fieldType.Equals(typeof(decimal)))
+            {
+                NumberFormatInfo nfi = new NumberFormatInfo();
+                nfi.NumberDecimalSeparator = ".";
+                return Convert.ToDecimal(pfd.Value, nfi);
+                
+            }
+
+            else if (IsArrayOfByte(fieldType))
+            {
+                
+                string value=pfd.Value;
+                byte[] bb = Convert.FromBase64CharArray(value.ToCharArray(), 0, value.Length);
+                return bb;
+            }
+            else
+            {
+                
+                  object t = null;
+                    try
+                    {
+                        t = Activator.CreateInstance(fieldType);
+                    }
+                    catch (Exception)
+                    {
+                        _serializer.OnErrorOccured(new SmartSerializer.ErrorOccuredEventArgs("Cannot create instance of a type: " + fieldType));
+                        return null;
+                    }
+
+                    try
+                    {
+                        var objectValue = fieldType.InvokeMember("Parse", BindingFlags.Default | BindingFlags.InvokeMethod, null, t, new object[] { pfd.Value });
+                        return objectValue;
+                    }
+                    catch (Exception )
+                    {
+                        _serializer.OnErrorOccured(new SmartSerializer.ErrorOccuredEventArgs("Cannot parse value: " + t.ToString()));
+                        return null;
+                    }
+            }
+        }
+
+        private void SetPrimitiveFieldValue(object ob, PrimitiveFieldDescription pfd)
+        {
+
+            Assembly assemblyList = Assembly.Load(pfd.ClassAssemblyName);
+
+            Type t = assemblyList.GetType (pfd.ClassName);
+            bool isnullable = false;
+            try
+            {
+                Type oldFieldType = _serializer.GetFieldType(GetFieldType(t, pfd.Name), out isnullable);
+
+                if (oldFieldType == null)
+                {
+                    _importMapper.PrimitiveFieldNotFound(pfd.Name, GetPrimitiveValue(Type.GetType(pfd.Type), pfd), ob);
+                }
+
+                if (_serializer.AreTypesEqual(oldFieldType, pfd.Type))
+                {
+                    object ob1 = GetPrimitiveValue(oldFieldType, pfd);
+                    SetFieldValue(t, ob, pfd.Name, pfd.Type, ob1);
+                }
+                else
+                {
+                    _serializer.OnErrorOccured(new SmartSerializer.ErrorOccuredEventArgs("Field " + pfd.Name + " and imported field have different types. ("
+                                                                        + (oldFieldType != null ? oldFieldType.Name : "null") + " != " + pfd.Type + ")"));
+                }
+            }
+            catch (Exception)
+            {
+                throw;
+            }
+        }
+
+        #endregion
+        
+        /// <summary>
+        /// Returns the guid of the object from class _objectMap. If object
+        /// with provided hashcode is not found, returns null
+        /// </summary>
+        public void GetGuidFromObjectMap(object o, out Guid? guid)
+        {
+            if (_objectMap.ContainsKey(o.GetHashCode()))
+            {
+                guid = _objectMap[o.GetHashCode()];
+                return;
+            }
+
+            guid = null;
+        }
+
+        private object GetObjectFromGuidMap(string guid)
+        {
+            if (_guidMap.ContainsKey(guid))
+            {
+                return _guidMap[guid];
+            }
+
+            return null;
+        }
+
+        private void InsertObjectIntoGuidMap(object o, string guid)
+        {
+            _guidMap.Add(guid , o);
+        }
+
+        private bool IsObjectInGuidMap(string guid)
+        {
+            return _guidMap.ContainsKey(guid);   
+        }
+
+        private bool IsArrayOfByte(Type type)
+        {
+            if (type.HasElementType)
+            {
+                if (type.GetElementType() == typeof(byte))
+                {
+                    return true;
+                }
+            }
+           
+
+            return false;
+        }
+        #endregion
+
+    }
+}
