@@ -111,6 +111,15 @@ namespace SerializerExample
                 Console.WriteLine(account);
             }
             Console.WriteLine("currency shared: " + (restored.Accounts[0].Currency == restored.Accounts[1].Currency));
+
+            try
+            {
+                new SmartSerializer(mapper).Deserialize(doc, "wrong");
+            }
+            catch (InvalidPasswordException)
+            {
+                Console.WriteLine("wrong password: refused");
+            }
         }
     }
 }

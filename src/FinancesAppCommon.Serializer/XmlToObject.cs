@@ -110,16 +110,22 @@ namespace FinancesAppCommon.Serializer
 
                 paswrd = (node.Attributes["password"] != null) ? node.Attributes["password"].Value : "";
 
+                bool usepasswrd = false;
                 if (node.Attributes["use_password"] != null)
                 {
                     
                     try
                     {
-                       bool usepasswrd = bool.Parse(node.Attributes["use_password"].Value);
+                       usepasswrd = bool.Parse(node.Attributes["use_password"].Value);
                     }
                     catch
                     {
                     }
+                }
+
+                if (usepasswrd && _password != paswrd)
+                {
+                    throw new InvalidPasswordException();
                 }
 
 

@@ -4,6 +4,7 @@ using System.IO;
 using System.Reflection;
 using System.Xml;
 using FinancesAppCommon.Serializer;
+using FinancesAppCommon.Serializer.Exceptions;
 using Xunit;
 
 namespace FinancesAppCommon.Tests
@@ -74,6 +75,18 @@ namespace FinancesAppCommon.Tests
             Assert.Equal(item.Data, restored.Data);
             Assert.Equal(Assembly.GetEntryAssembly().GetName().Version.ToString(), _mapper.Version);
             Assert.Equal(new object[] { restored }, _mapper.Deserialized);
+        }
+
+        [Fact]
+        public void WrongPasswordIsRefused()
+        {
+            string protectedXml = new SmartSerializer(_mapper).Serialize(new Item { Name = "safe" }, "s3cret");
+            string openXml = new SmartSerializer(_mapper).Serialize(new Item { Name = "open" });
+
+            Assert.Throws<InvalidPasswordException>(() => new SmartSerializer(_mapper).Deserialize(Load(protectedXml), "wrong"));
+            Assert.Throws<InvalidPasswordException>(() => new SmartSerializer(_mapper).Deserialize(Load(protectedXml), ""));
+            Assert.Equal("safe", ((Item)new SmartSerializer(_mapper).Deserialize(Load(protectedXml), "s3cret")).Name);
+            Assert.Equal("open", ((Item)new SmartSerializer(_mapper).Deserialize(Load(openXml), "any")).Name);
         }
 
         [Fact]
