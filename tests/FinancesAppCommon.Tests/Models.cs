@@ -30,6 +30,21 @@ namespace FinancesAppCommon.Tests
         public string Cache { get; set; }
     }
 
+    public class Category
+    {
+        public string Name { get; set; }
+
+        public override bool Equals(object obj)
+        {
+            return obj is Category && string.Equals(((Category)obj).Name, Name, StringComparison.OrdinalIgnoreCase);
+        }
+
+        public override int GetHashCode()
+        {
+            return Name.ToUpperInvariant().GetHashCode();
+        }
+    }
+
     public class Holder
     {
         public Item First { get; set; }

@@ -129,7 +129,7 @@ namespace FinancesAppCommon.Tests
         }
 
         [Fact]
-        public void SharedAndCircularReferencesComeBackAsOneObject()
+        public void ObjectsAreSharedOnlyWhereTheGraphSharesThem()
         {
             Item a = new Item { Name = "a" };
             Item b = new Item { Name = "b", Partner = a };
@@ -142,6 +142,7 @@ namespace FinancesAppCommon.Tests
             Assert.Same(restored.Items[1], restored.First.Partner);
             Assert.Same(restored.First, restored.Items[1].Partner);
             Assert.Equal("b", restored.Items[1].Name);
+            Assert.Equal("food", RoundTrip(new List<Category> { new Category { Name = "Food" }, new Category { Name = "food" } })[1].Name);
         }
 
         [Fact]

@@ -17,7 +17,7 @@ namespace FinancesAppCommon.Serializer
         }
 
         private XmlDocument _document = new XmlDocument();
-        private IDictionary<object, Guid> _objectMap = new Dictionary<object,Guid>();
+        private IDictionary<object, Guid> _objectMap = new Dictionary<object,Guid>(ReferenceEqualityComparer.Instance);
 
         public void GetXml(TextWriter writer, object ob, string password)
         {
@@ -109,7 +109,7 @@ namespace FinancesAppCommon.Serializer
 
             parentNode.AppendChild(objectNode);
 
-            _objectMap[ob.GetHashCode()] = objectGuid;
+            _objectMap[ob] = objectGuid;
             
             XmlAttribute oAssemblyAttribute = _document.CreateAttribute("assembly_name");
             oAssemblyAttribute.Value = oType.Assembly.GetName().Name;
@@ -263,9 +263,9 @@ namespace FinancesAppCommon.Serializer
         /// </summary>
         public void GetGuidFromObjectMap(object o, out Guid? guid)
         {
-            if (_objectMap.ContainsKey(o.GetHashCode()))
+            if (_objectMap.ContainsKey(o))
             {
-                guid = _objectMap[o.GetHashCode()];
+                guid = _objectMap[o];
             }
             else guid = null;
         }
