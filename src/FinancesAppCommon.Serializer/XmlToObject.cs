@@ -437,6 +437,7 @@ namespace FinancesAppCommon.Serializer
             pfd.Name = node.Attributes["name"] != null ? node.Attributes["name"].Value : "";
             pfd.Type = node.Attributes["type"] != null ? node.Attributes["type"].Value : "";
             pfd.Value = node.Attributes["value"] != null ? node.Attributes["value"].Value : "";
+            pfd.Assembly = node.Attributes["assembly_name"] != null ? node.Attributes["assembly_name"].Value : "";
             pfd.IsNull = node.Attributes["isnull"] != null ? node.Attributes["isnull"].Value.Equals("true", StringComparison.OrdinalIgnoreCase) : false;
             pfd.ClassName = node.Attributes["class_name"] != null ? node.Attributes["class_name"].Value : "";
             pfd.ClassAssemblyName = node.Attributes["class_assembly_name"] != null ? node.Attributes["class_assembly_name"].Value : "";
@@ -608,10 +609,10 @@ namespace FinancesAppCommon.Serializer
 
                 if (oldFieldType == null)
                 {
-                    _importMapper.PrimitiveFieldNotFound(pfd.Name, GetPrimitiveValue(Type.GetType(pfd.Type), pfd), ob);
+                    Type oldType = Type.GetType(string.IsNullOrEmpty(pfd.Assembly) ? pfd.Type : pfd.Type + ", " + pfd.Assembly);
+                    _importMapper.PrimitiveFieldNotFound(pfd.Name, oldType != null ? GetPrimitiveValue(oldType, pfd) : pfd.Value, ob);
                 }
-
-                if (_serializer.AreTypesEqual(oldFieldType, pfd.Type))
+                else if (_serializer.AreTypesEqual(oldFieldType, pfd.Type))
                 {
                     object ob1 = GetPrimitiveValue(oldFieldType, pfd);
                     SetFieldValue(t, ob, pfd.Name, pfd.Type, ob1);

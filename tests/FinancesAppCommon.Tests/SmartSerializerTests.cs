@@ -112,8 +112,9 @@ namespace FinancesAppCommon.Tests
         [Fact]
         public void OlderFileReportsMissingAndChangedFields()
         {
-            XmlDocument doc = Load(new SmartSerializer(_mapper).Serialize(new Item { Name = "old", Count = 7, Price = 2.5m }));
+            XmlDocument doc = Load(new SmartSerializer(_mapper).Serialize(new Item { Name = "old", Count = 7, Price = 2.5m, Color = Color.Blue }));
             FieldNode(doc, "<Count>k__BackingField").SetAttribute("name", "_oldCount");
+            FieldNode(doc, "<Color>k__BackingField").SetAttribute("name", "_oldColor");
             FieldNode(doc, "<Price>k__BackingField").SetAttribute("type", "System.Int64");
             List<string> errors = new List<string>();
             SmartSerializer serializer = new SmartSerializer(_mapper);
@@ -124,8 +125,8 @@ namespace FinancesAppCommon.Tests
             Assert.Equal("old", restored.Name);
             Assert.Equal(0, restored.Count);
             Assert.Equal(0m, restored.Price);
-            Assert.Equal(Tuple.Create("_oldCount", (object)7, (object)restored), Assert.Single(_mapper.NotFound));
-            Assert.Contains(errors, e => e.StartsWith("Field <Price>k__BackingField and imported field have different types"));
+            Assert.Equal(new[] { Tuple.Create("_oldCount", (object)7, (object)restored), Tuple.Create("_oldColor", (object)Color.Blue, (object)restored) }, _mapper.NotFound);
+            Assert.StartsWith("Field <Price>k__BackingField and imported field have different types", Assert.Single(errors));
         }
 
         [Fact]
