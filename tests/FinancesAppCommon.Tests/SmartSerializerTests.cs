@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Reflection;
 using System.Xml;
@@ -64,7 +65,17 @@ namespace FinancesAppCommon.Tests
                 Data = new byte[] { 0, 1, 255 }
             };
 
-            Item restored = RoundTrip(item);
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("fi-FI");
+            Item restored;
+            try
+            {
+                restored = RoundTrip(item);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
 
             Assert.NotSame(item, restored);
             Assert.Equal("salary", restored.Name);

@@ -524,7 +524,7 @@ namespace FinancesAppCommon.Serializer
             if (cValue == null) return null;
             if (type.Equals(typeof(DateTime)) || type.Equals(typeof(DateTime?)))
             {
-                fieldValueString = ((DateTime)cValue).ToString("yyyy-MM-dd HH:mm:ss:ff");
+                fieldValueString = ((DateTime)cValue).ToString("yyyy-MM-dd HH:mm:ss:ff", System.Globalization.CultureInfo.InvariantCulture);
             }
             else if (type.IsEnum)
             {
