@@ -25,6 +25,7 @@ namespace FinancesAppCommon.Tests
         public byte[] Data { get; set; }
         public int? Quantity { get; set; }
         public DateTime? Due { get; set; }
+        public Color? Shade { get; set; }
         public Item Partner { get; set; }
         [field: NonSerialized]
         public string Cache { get; set; }

@@ -179,9 +179,10 @@ namespace FinancesAppCommon.Tests
         [Fact]
         public void NullablesKeepNullOrValueAndNonSerializedIsLeftOut()
         {
-            Item restored = RoundTrip(new Item { Quantity = 5, Due = null, Cache = "temporary" });
+            Item restored = RoundTrip(new Item { Quantity = 5, Due = null, Shade = Color.Green, Cache = "temporary" });
 
             Assert.Equal(5, restored.Quantity);
+            Assert.Equal(Color.Green, restored.Shade);
             Assert.Null(restored.Due);
             Assert.Null(restored.Cache);
         }

@@ -178,7 +178,7 @@ namespace FinancesAppCommon.Serializer
                 else
                     CreatePrimitiveField(parentNode, className, obj, t, name);
             }
-            else if (type.IsEnum && !IsSupportedCollection(obj.GetType()))
+            else if (t.IsEnum && !IsSupportedCollection(obj.GetType()))
             {
                 if (parentNode.Name.Equals("object_collection"))
                 {
