@@ -146,7 +146,7 @@ namespace FinancesAppCommon.Serializer
             }
             else while (!oType.Equals(typeof(object)))
             {
-                FieldInfo[] fields = oType.GetFields(BindingFlags.NonPublic | BindingFlags.Instance);
+                FieldInfo[] fields = oType.GetFields(Constants.FIELD_BINDING_FLAGS);
                 foreach (FieldInfo field in fields)
                 {
                     if (field.GetCustomAttributes(typeof(NonSerializedAttribute), true).Length > 0) continue;
@@ -524,7 +524,7 @@ namespace FinancesAppCommon.Serializer
             if (cValue == null) return null;
             if (type.Equals(typeof(DateTime)) || type.Equals(typeof(DateTime?)))
             {
-                fieldValueString = ((DateTime)cValue).ToString("yyyy-MM-dd HH:mm:ss:ff", System.Globalization.CultureInfo.InvariantCulture);
+                fieldValueString = ((DateTime)cValue).ToString(Constants.DATE_FORMAT, System.Globalization.CultureInfo.InvariantCulture);
             }
             else if (type.IsEnum)
             {

@@ -478,10 +478,7 @@ namespace FinancesAppCommon.Serializer
 
         private void SetFieldValue(Type className, object ob, string fieldName, string type, object value)
         {
-            BindingFlags bindingFlags = BindingFlags.NonPublic |
-                                        BindingFlags.Instance;
-
-            FieldInfo fieldInfo = className.GetField(fieldName, bindingFlags);
+            FieldInfo fieldInfo = className.GetField(fieldName, Constants.FIELD_BINDING_FLAGS);
 
             if (fieldInfo != null)
             {
@@ -511,9 +508,7 @@ namespace FinancesAppCommon.Serializer
             if (typeName != null)
             {
 
-                BindingFlags bindingFlags = BindingFlags.NonPublic | BindingFlags.Instance;
-
-                FieldInfo fieldInfo = typeName.GetField(fieldName, bindingFlags);
+                FieldInfo fieldInfo = typeName.GetField(fieldName, Constants.FIELD_BINDING_FLAGS);
                         
                 if (fieldInfo != null)
                 {
