@@ -163,57 +163,56 @@ namespace FinancesAppCommon.Serializer
             return objectGuid;
         }
 
-        private void CreateField(XmlNode parentNode, Type className, object value, Type type, string name)
+        private void CreateField(XmlNode parentNode, Type classType, object value, Type type, string name)
         {
-            object obj = value;
-            bool isArray;
-            Type t = _serializer.GetFieldType(type, out isArray);
+            bool isNullable;
+            Type t = _serializer.GetFieldType(type, out isNullable);
 
             if (IsSimplyFieldType(t) || IsArrayOfByte(type))
             {
                 if (parentNode.Name.Equals("object_collection"))
                 {
-                    CreateCollectionPrimitiveField(parentNode, className, obj, t);
+                    CreateCollectionPrimitiveField(parentNode, classType, value, t);
                 }
                 else
-                    CreatePrimitiveField(parentNode, className, obj, t, name);
+                    CreatePrimitiveField(parentNode, classType, value, t, name);
             }
-            else if (t.IsEnum && !IsSupportedCollection(obj.GetType()))
+            else if (t.IsEnum && !IsSupportedCollection(value.GetType()))
             {
                 if (parentNode.Name.Equals("object_collection"))
                 {
-                    CreateCollectionEnumField(parentNode, obj, t);
+                    CreateCollectionEnumField(parentNode, value, t);
                 }
                 else
-                    CreateEnumField(parentNode, className, obj, t, name);
+                    CreateEnumField(parentNode, classType, value, t, name);
             }
-            else if (!IsCollection(obj.GetType()) || IsSupportedCollection(obj.GetType()))
+            else if (!IsCollection(value.GetType()) || IsSupportedCollection(value.GetType()))
             {
                 Guid? objectKey = null;
-                if (obj != null)
+                if (value != null)
                 {
-                    GetGuidFromObjectMap(obj, out objectKey);
+                    GetGuidFromObjectMap(value, out objectKey);
 
                     if (!objectKey.HasValue)
                     {
-                        objectKey = CreateObject(_document.DocumentElement, obj);
+                        objectKey = CreateObject(_document.DocumentElement, value);
                     }
                 }
                 
-                if (IsSupportedCollection(obj.GetType()))
+                if (IsSupportedCollection(value.GetType()))
                 {
                     //Это коллекция
-                    CreateCollectionField(parentNode, className, obj, name, t, objectKey);
+                    CreateCollectionField(parentNode, classType, value, name, t, objectKey);
                 }
                 else if (parentNode.Name.Equals("object_collection"))
                 {
                     //Это поле Complex-type, находящееся в поле Array
-                    CreateCollectionComplexField(parentNode, obj, name, t, objectKey); 
+                    CreateCollectionComplexField(parentNode, value, name, t, objectKey); 
                 }
                 else
                 {
                     //Это просто поле Complex-type
-                    CreateComplexField(parentNode, className, obj, name, t, objectKey);
+                    CreateComplexField(parentNode, classType, value, name, t, objectKey);
                 }
             }
         }
@@ -222,7 +221,7 @@ namespace FinancesAppCommon.Serializer
         /// Создает запись для поля - коллекции: все необходимые атрибуты, ссылку на ключ объекта, находящегося в коллекции.
         /// xml обертка поля сзодержит ссылки (ключи объектов) на сами объекты, которые объявлены внутри object_graph
         /// </summary>
-        private void CreateCollectionField(XmlNode parent, Type className, object value, string name, Type t, Guid? objectKey)
+        private void CreateCollectionField(XmlNode parent, Type classType, object value, string name, Type t, Guid? objectKey)
         {
             XmlNode collectionFieldNode = _document.CreateElement("collection_field");
             XmlAttribute nameAttribute = _document.CreateAttribute("name");
@@ -248,11 +247,11 @@ namespace FinancesAppCommon.Serializer
             }
 
             nameAttribute = _document.CreateAttribute("class_name");
-            nameAttribute.Value = className.FullName;
+            nameAttribute.Value = classType.FullName;
             collectionFieldNode.Attributes.Append(nameAttribute);
 
             nameAttribute = _document.CreateAttribute("class_assembly_name");
-            nameAttribute.Value = className.Assembly.GetName().Name;
+            nameAttribute.Value = classType.Assembly.GetName().Name;
             collectionFieldNode.Attributes.Append(nameAttribute);
 
             parent.AppendChild(collectionFieldNode);
@@ -273,7 +272,7 @@ namespace FinancesAppCommon.Serializer
         /// <summary>
         /// Создает запись поля типа Enum
         /// </summary>
-        private void CreateEnumField(XmlNode parent, Type className, object value, Type type, string name)
+        private void CreateEnumField(XmlNode parent, Type classType, object value, Type type, string name)
         {
             XmlNode enumFieldNode = _document.CreateElement("enum_field");
             XmlAttribute nameAttribute = _document.CreateAttribute("name");
@@ -293,11 +292,11 @@ namespace FinancesAppCommon.Serializer
             enumFieldNode.Attributes.Append(nameAttribute);
 
             nameAttribute = _document.CreateAttribute("class_name");
-            nameAttribute.Value = className.FullName;
+            nameAttribute.Value = classType.FullName;
             enumFieldNode.Attributes.Append(nameAttribute);
 
             nameAttribute = _document.CreateAttribute("class_assembly_name");
-            nameAttribute.Value = className.Assembly.GetName().Name;
+            nameAttribute.Value = classType.Assembly.GetName().Name;
             enumFieldNode.Attributes.Append(nameAttribute);
 
             parent.AppendChild(enumFieldNode);
@@ -328,7 +327,7 @@ namespace FinancesAppCommon.Serializer
         /// <summary>
         /// Создает запись о классе и ссылку на его объект(тэг <object/>) в поле типа Complex-type
         /// </summary>
-        private void CreateComplexField(XmlNode parent, Type className, object value, string name, Type t, Guid? objectKey)
+        private void CreateComplexField(XmlNode parent, Type classType, object value, string name, Type t, Guid? objectKey)
         {
             XmlNode complexFieldNode = _document.CreateElement("complex_field");
             XmlAttribute nameAttribute = _document.CreateAttribute("name");
@@ -356,11 +355,11 @@ namespace FinancesAppCommon.Serializer
             }
 
             nameAttribute = _document.CreateAttribute("class_name");
-            nameAttribute.Value = className.FullName;
+            nameAttribute.Value = classType.FullName;
             complexFieldNode.Attributes.Append(nameAttribute);
 
             nameAttribute = _document.CreateAttribute("class_assembly_name");
-            nameAttribute.Value = className.Assembly.GetName().Name;
+            nameAttribute.Value = classType.Assembly.GetName().Name;
             complexFieldNode.Attributes.Append(nameAttribute);
 
             parent.AppendChild(complexFieldNode);
@@ -399,14 +398,14 @@ namespace FinancesAppCommon.Serializer
         /// <summary>
         /// Создает запись примитивного поля. Проверка на поддерживаемость типа значения должна происходить до вызова этого метода.
         /// </summary>
-        private void CreatePrimitiveField(XmlNode parent, Type className, object value, Type type, string name)
+        private void CreatePrimitiveField(XmlNode parent, Type classType, object value, Type type, string name)
         {
                 string fieldValueString = null;
 
                 //Байтовый массив обрабатывается отдельно
                 if (IsSimplyFieldType(type) || IsArrayOfByte(type))
                 {
-                    fieldValueString = GetFieldValueString(className, value, type);
+                    fieldValueString = GetFieldValueString(classType, value, type);
                 }
                 else
                 {
@@ -421,8 +420,8 @@ namespace FinancesAppCommon.Serializer
                     name,
                     fieldValueString,
                     fieldValueString == null,
-                    className.FullName,
-                    className.Assembly.GetName().Name
+                    classType.FullName,
+                    classType.Assembly.GetName().Name
                     )                    
                 );
         }
@@ -519,30 +518,29 @@ namespace FinancesAppCommon.Serializer
         private string GetFieldValueString(object ob, object value, Type type)
         {
             string fieldValueString = "";
-            object cValue = value;
 
-            if (cValue == null) return null;
+            if (value == null) return null;
             if (type.Equals(typeof(DateTime)) || type.Equals(typeof(DateTime?)))
             {
-                fieldValueString = ((DateTime)cValue).ToString(Constants.DATE_FORMAT, System.Globalization.CultureInfo.InvariantCulture);
+                fieldValueString = ((DateTime)value).ToString(Constants.DATE_FORMAT, System.Globalization.CultureInfo.InvariantCulture);
             }
             else if (type.IsEnum)
             {
-                fieldValueString = ((int)cValue).ToString();
+                fieldValueString = ((int)value).ToString();
             }
             else if (type.Equals(typeof(Decimal)))
             {
                 System.Globalization.NumberFormatInfo decimalInfo = new System.Globalization.NumberFormatInfo();
                 decimalInfo.NumberDecimalSeparator = ".";
 
-                fieldValueString = ((Decimal)cValue).ToString(decimalInfo);
+                fieldValueString = ((Decimal)value).ToString(decimalInfo);
             }
             else if (IsArrayOfByte(type))
             {
                 // для массивов байтов используем сериализацию в Base64
                 fieldValueString = Convert.ToBase64String((byte[])value);
             }
-            else fieldValueString = cValue.ToString();
+            else fieldValueString = value.ToString();
             return fieldValueString;
         }
     }

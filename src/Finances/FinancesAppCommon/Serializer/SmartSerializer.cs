@@ -163,8 +163,8 @@ namespace FinancesAppCommon.Serializer
             if (type1 != null && type2 != null)
             {
                 
-                string type2Clean = System.Text.RegularExpressions.Regex.Replace (type2, @"\d+\.\d+.\d+.\d+", "");
-                string type1Clean = System.Text.RegularExpressions.Regex.Replace(type1.FullName, @"\d+\.\d+.\d+.\d+", "");
+                string type2Clean = Regex.Replace (type2, @"\d+\.\d+.\d+.\d+", "");
+                string type1Clean = Regex.Replace(type1.FullName, @"\d+\.\d+.\d+.\d+", "");
                 if (type1.Name.Equals(type2Clean) || type1Clean.Equals(type2Clean))
                     return true;
             }
