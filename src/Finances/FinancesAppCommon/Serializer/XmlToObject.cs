@@ -21,9 +21,9 @@ namespace FinancesAppCommon.Serializer
         private IDictionary<object, Guid> _objectMap = new Dictionary<object, Guid>();
         private IDictionary<string, object> _guidMap = new Dictionary<string, object>();
 
-        private IList objectList = new ArrayList();
-        private XmlNamespaceManager nspmgr;
-        private string rootObjectGuid;
+        private IList _objectList = new ArrayList();
+        private XmlNamespaceManager _namespaceManager;
+        private string _rootObjectGuid;
 
         private string _password="";
         private bool _usePassword = false;
@@ -34,8 +34,8 @@ namespace FinancesAppCommon.Serializer
         {
             _serializer = serializer;
             _importMapper = importMapper;
-            nspmgr = new XmlNamespaceManager(_document.NameTable);
-            nspmgr.AddNamespace("ns", "http://galvifen.eu/serialized_object.xsd");
+            _namespaceManager = new XmlNamespaceManager(_document.NameTable);
+            _namespaceManager.AddNamespace("ns", "http://galvifen.eu/serialized_object.xsd");
         }
 
         #region New methods - rewriting
@@ -67,7 +67,7 @@ namespace FinancesAppCommon.Serializer
            
             XmlNode rootNode = _document.DocumentElement;
             CreateObjectGraph(rootNode, null);
-            return _guidMap[rootObjectGuid];
+            return _guidMap[_rootObjectGuid];
         }
 
 
@@ -78,9 +78,9 @@ namespace FinancesAppCommon.Serializer
 
             using (FileStream fs = new FileStream(Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), "SerializedObject.xsd"), FileMode.Open, FileAccess.Read))
             {
-                XmlSchema xsd = System.Xml.Schema.XmlSchema.Read(fs, new ValidationEventHandler(xrs_ValidationEventHandler));
+                XmlSchema xsd = XmlSchema.Read(fs, new ValidationEventHandler(SchemaValidationEventHandler));
                 doc.Schemas.Add(xsd);
-                doc.Validate(new ValidationEventHandler(xrs_ValidationEventHandler));
+                doc.Validate(new ValidationEventHandler(SchemaValidationEventHandler));
 
                  
                 doc.Schemas.Remove(xsd);
@@ -90,7 +90,7 @@ namespace FinancesAppCommon.Serializer
 
         }
 
-        private void xrs_ValidationEventHandler(object sender, ValidationEventArgs e)
+        private void SchemaValidationEventHandler(object sender, ValidationEventArgs e)
         {
             if (e.Severity == XmlSeverityType.Error)
             {
@@ -104,26 +104,26 @@ namespace FinancesAppCommon.Serializer
             object retVal=null;
             if (node.Name.Equals("object_graph"))
             {
-                string paswrd="";
+                string password="";
 
-                rootObjectGuid = node.Attributes["root_object_guid"].Value;
+                _rootObjectGuid = node.Attributes["root_object_guid"].Value;
 
-                paswrd = (node.Attributes["password"] != null) ? node.Attributes["password"].Value : "";
+                password = (node.Attributes["password"] != null) ? node.Attributes["password"].Value : "";
 
-                bool usepasswrd = false;
+                bool usePassword = false;
                 if (node.Attributes["use_password"] != null)
                 {
                     
                     try
                     {
-                       usepasswrd = bool.Parse(node.Attributes["use_password"].Value);
+                       usePassword = bool.Parse(node.Attributes["use_password"].Value);
                     }
                     catch
                     {
                     }
                 }
 
-                if (usepasswrd && _password != paswrd)
+                if (usePassword && _password != password)
                 {
                     throw new InvalidPasswordException();
                 }
@@ -155,7 +155,6 @@ namespace FinancesAppCommon.Serializer
             }
             else if (node.Name.Equals("complex_field"))
             {
-                string name = node.Attributes["name"].Value;
                 CreateComplex(node, ob);
             }
             else if (node.Name.Equals("collection_field"))
@@ -191,11 +190,11 @@ namespace FinancesAppCommon.Serializer
             //CHECK IF OBJECT ALREADY CREATED
             if (!IsObjectInGuidMap(objectKey))
             {                
-                Assembly assemblyList = Assembly.Load(assemblyName);                    
-                Type tip = assemblyList.GetType(objectType);
-                Type tip1 = assemblyList.GetType (objectType.Replace("[]", ""));
+                Assembly assembly = Assembly.Load(assemblyName);                    
+                Type collectionType = assembly.GetType(objectType);
+                Type elementType = assembly.GetType (objectType.Replace("[]", ""));
 
-                if (tip != null && tip.IsArray)
+                if (collectionType != null && collectionType.IsArray)
                 {
                     ArrayList list = new ArrayList();
 
@@ -219,11 +218,11 @@ namespace FinancesAppCommon.Serializer
 
                         }
                     }
-                    ob = list.ToArray(tip1);
+                    ob = list.ToArray(elementType);
                 }
                 else
                 {
-                    ob = assemblyList.CreateInstance(objectType);
+                    ob = assembly.CreateInstance(objectType);
                     if (ob == null)
                     {
                         throw new Exception("Can not create object of type " + objectType);
@@ -249,7 +248,7 @@ namespace FinancesAppCommon.Serializer
                     
 
                     InsertObjectIntoGuidMap(ob, objectKey);
-                    objectList.Add(ob);
+                    _objectList.Add(ob);
                 }
             
 
@@ -271,13 +270,13 @@ namespace FinancesAppCommon.Serializer
 
                 if (!IsObjectInGuidMap(objectKey))
                 {
-                    Assembly assemblyList = Assembly.Load(assemblyName);
+                    Assembly assembly = Assembly.Load(assemblyName);
                     
                     try
                     {
-                        ob = assemblyList.CreateInstance(objectType);
+                        ob = assembly.CreateInstance(objectType);
                         InsertObjectIntoGuidMap(ob, objectKey);
-                        objectList.Add(ob);
+                        _objectList.Add(ob);
                     }
                     catch (Exception)
                     {
@@ -316,7 +315,7 @@ namespace FinancesAppCommon.Serializer
             pfd.Value = node.Attributes["value"] != null ? node.Attributes["value"].Value : "";
             pfd.IsNull = node.Attributes["isnull"] != null ? node.Attributes["isnull"].Value == "true" : false;
 
-            Type fieldType = System.Type.GetType(pfd.Type);
+            Type fieldType = Type.GetType(pfd.Type);
 
             if (fieldType != null)
             {
@@ -336,7 +335,7 @@ namespace FinancesAppCommon.Serializer
             string objectKey = node.Attributes["object_key"]!=null ? node.Attributes["object_key"].Value : "";
             string type = node.Attributes["type"].Value;
             string className = node.Attributes["class_name"].Value;
-            string class_assembly_name = node.Attributes["class_assembly_name"].Value;
+            string classAssemblyName = node.Attributes["class_assembly_name"].Value;
 
             object value=null;
 
@@ -352,17 +351,17 @@ namespace FinancesAppCommon.Serializer
             else
             {
 
-                XmlNode childNode = _document.SelectSingleNode("ns:object_graph/ns:object_collection[@key='" + objectKey + "']", nspmgr);
+                XmlNode childNode = _document.SelectSingleNode("ns:object_graph/ns:object_collection[@key='" + objectKey + "']", _namespaceManager);
                 if (childNode != null)
                 {
                     value = CreateObjectGraph(childNode, ob);
                 }
             }
 
-            Assembly assemblyList = Assembly.Load(class_assembly_name);
+            Assembly assembly = Assembly.Load(classAssemblyName);
             
-            Type tip = assemblyList.GetType(className);
-            SetFieldValue(tip, ob, name, type, value);
+            Type classType = assembly.GetType(className);
+            SetFieldValue(classType, ob, name, type, value);
 
         }
 
@@ -373,7 +372,7 @@ namespace FinancesAppCommon.Serializer
             string objectKey = node.Attributes["object_key"] != null ? node.Attributes["object_key"].Value : "";
             string type = node.Attributes["type"].Value;
             string className = node.Attributes["class_name"].Value;
-            string class_assembly_name = node.Attributes["class_assembly_name"].Value;
+            string classAssemblyName = node.Attributes["class_assembly_name"].Value;
 
             object value=null;
 
@@ -387,7 +386,7 @@ namespace FinancesAppCommon.Serializer
             }
             else
             {
-                XmlNode childNode = _document.SelectSingleNode("ns:object_graph/ns:object[@key='" + objectKey + "']", nspmgr);
+                XmlNode childNode = _document.SelectSingleNode("ns:object_graph/ns:object[@key='" + objectKey + "']", _namespaceManager);
                 if (childNode != null)
                 {
                     value = CreateObjectGraph(childNode, ob);
@@ -395,10 +394,10 @@ namespace FinancesAppCommon.Serializer
             }
 
 
-            Assembly assemblyList = Assembly.Load(class_assembly_name);
+            Assembly assembly = Assembly.Load(classAssemblyName);
             
-            Type tip = assemblyList.GetType(className);
-            SetFieldValue(tip, ob, name, type, value);
+            Type classType = assembly.GetType(className);
+            SetFieldValue(classType, ob, name, type, value);
         }
 
         private void CreateCollectionComplex(XmlNode node, object ob)
@@ -421,7 +420,7 @@ namespace FinancesAppCommon.Serializer
             }
             else
             {
-                XmlNode childNode = _document.SelectSingleNode("ns:object_graph/ns:object[@key='" + objectKey + "']", nspmgr);
+                XmlNode childNode = _document.SelectSingleNode("ns:object_graph/ns:object[@key='" + objectKey + "']", _namespaceManager);
                 if (childNode != null)
                 {
                     value = CreateObjectGraph(childNode, ob);
@@ -457,9 +456,9 @@ namespace FinancesAppCommon.Serializer
             pfd.Assembly = node.Attributes["assembly_name"] != null ? node.Attributes["assembly_name"].Value : "";
             pfd.IsNull = node.Attributes["isnull"] != null ? node.Attributes["isnull"].Value.Equals("true", StringComparison.OrdinalIgnoreCase) : false;
 
-            Assembly assemblyList = Assembly.Load(pfd.Assembly);
+            Assembly assembly = Assembly.Load(pfd.Assembly);
 
-            Type fieldType = assemblyList.GetType (pfd.Type);
+            Type fieldType = assembly.GetType (pfd.Type);
 
             if (fieldType != null)
             {
@@ -476,9 +475,9 @@ namespace FinancesAppCommon.Serializer
 
         #region Utillity for the new methods
 
-        private void SetFieldValue(Type className, object ob, string fieldName, string type, object value)
+        private void SetFieldValue(Type classType, object ob, string fieldName, string type, object value)
         {
-            FieldInfo fieldInfo = className.GetField(fieldName, Constants.FIELD_BINDING_FLAGS);
+            FieldInfo fieldInfo = classType.GetField(fieldName, Constants.FIELD_BINDING_FLAGS);
 
             if (fieldInfo != null)
             {
@@ -503,12 +502,12 @@ namespace FinancesAppCommon.Serializer
             
         }
 
-        private Type GetFieldType(Type typeName, string fieldName)
+        private Type GetFieldType(Type classType, string fieldName)
         {
-            if (typeName != null)
+            if (classType != null)
             {
 
-                FieldInfo fieldInfo = typeName.GetField(fieldName, Constants.FIELD_BINDING_FLAGS);
+                FieldInfo fieldInfo = classType.GetField(fieldName, Constants.FIELD_BINDING_FLAGS);
                         
                 if (fieldInfo != null)
                 {
@@ -529,9 +528,6 @@ namespace FinancesAppCommon.Serializer
             
             if (fieldType.Equals(typeof(DateTime)))
             {
-                DateTimeFormatInfo dfi = new DateTimeFormatInfo();
-                dfi.FullDateTimePattern = Constants.DATE_FORMAT;
-
                 return DateTime.ParseExact(pfd.Value, Constants.DATE_FORMAT, CultureInfo.InvariantCulture);
             }
             else if (fieldType.IsEnum)
@@ -561,8 +557,7 @@ namespace FinancesAppCommon.Serializer
             {
                 
                 string value=pfd.Value;
-                byte[] bb = Convert.FromBase64CharArray(value.ToCharArray(), 0, value.Length);
-                return bb;
+                return Convert.FromBase64CharArray(value.ToCharArray(), 0, value.Length);
             }
             else
             {
@@ -580,8 +575,7 @@ namespace FinancesAppCommon.Serializer
 
                     try
                     {
-                        var objectValue = fieldType.InvokeMember("Parse", BindingFlags.Default | BindingFlags.InvokeMethod, null, t, new object[] { pfd.Value });
-                        return objectValue;
+                        return fieldType.InvokeMember("Parse", BindingFlags.Default | BindingFlags.InvokeMethod, null, t, new object[] { pfd.Value });
                     }
                     catch (Exception )
                     {
@@ -594,9 +588,9 @@ namespace FinancesAppCommon.Serializer
         private void SetPrimitiveFieldValue(object ob, PrimitiveFieldDescription pfd)
         {
 
-            Assembly assemblyList = Assembly.Load(pfd.ClassAssemblyName);
+            Assembly assembly = Assembly.Load(pfd.ClassAssemblyName);
 
-            Type t = assemblyList.GetType (pfd.ClassName);
+            Type t = assembly.GetType (pfd.ClassName);
             bool isnullable = false;
             try
             {
@@ -609,8 +603,7 @@ namespace FinancesAppCommon.Serializer
                 }
                 else if (_serializer.AreTypesEqual(oldFieldType, pfd.Type))
                 {
-                    object ob1 = GetPrimitiveValue(oldFieldType, pfd);
-                    SetFieldValue(t, ob, pfd.Name, pfd.Type, ob1);
+                    SetFieldValue(t, ob, pfd.Name, pfd.Type, GetPrimitiveValue(oldFieldType, pfd));
                 }
                 else
                 {
